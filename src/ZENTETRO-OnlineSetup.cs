@@ -16,7 +16,7 @@ using System.Diagnostics;
 class OnlineSetup : Form {
     [DllImport("user32.dll")] static extern bool ReleaseCapture();
     [DllImport("user32.dll")] static extern IntPtr SendMessage(IntPtr h,int m,IntPtr w,IntPtr l);
-    const string BaseUrl = "https://setup-web.example/downloads/5.4.12-r1/";
+    static readonly string BaseUrl = Environment.GetEnvironmentVariable("ZENTETRO_BASE_URL") ?? "https://setup-web.example/downloads/5.4.12-r1/";
     Label status;
     ProgressBar progress;
     Button install, cancel;
