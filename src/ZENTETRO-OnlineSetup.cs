@@ -80,8 +80,7 @@ class OnlineSetup : Form {
                         if(loaded!=part.Size) throw new InvalidDataException("Parte incompleta.");
                     }
                 }
-                bool valid=await Task.Run(()=>Valid(temporary,part.Size,part.Hash));
-                if(!valid) throw new InvalidDataException("Integridade da parte falhou.");
+                if(!await Task.Run(()=>Valid(temporary,part.Size,part.Hash))) throw new InvalidDataException("Integridade da parte falhou.");
                 if(File.Exists(path)) File.Delete(path); File.Move(temporary,path); return;
             }catch(OperationCanceledException){ try{File.Delete(temporary);}catch{} throw; }
             catch(Exception e){ last=e; try{File.Delete(temporary);}catch{} }
